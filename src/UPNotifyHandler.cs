@@ -864,13 +864,13 @@ namespace UPNotifyHandlerAPI
 						}
 						SQLconn.Close();
 					}
-					ServiceController svcThis = new ServiceController(ServiceName);
-					if (svcThis != null)
+				}
+				ServiceController svcThis = new ServiceController(ServiceName);
+				if (svcThis != null)
+				{
+					if (svcThis.Status == ServiceControllerStatus.Running)
 					{
-						if (svcThis.Status == ServiceControllerStatus.Running)
-						{
-							this.m_ServiceAction.Start(false);
-						}
+						this.m_ServiceAction.Start(false);
 					}
 				}
 
