@@ -48,11 +48,11 @@ namespace K2Data
 		public void Stop(bool tick)
 		{
 			this.m_Timer.Stop();
-			this.NextRun = DateTime.MinValue;
 			if (tick == true)
 			{
 				this.OnTick = true;
 			}
+			this.NextRun = DateTime.MinValue;
 		}
 	}
 }
