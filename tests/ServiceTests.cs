@@ -106,7 +106,7 @@ namespace UPNotifyHandlerAPI.Tests
 
 			Harness.Running(TestService.Name, true);
 			this.m_Service.Continue();
-			Assert.Equal(tokens + 1, Harness.K2Requests.Count);
+			Assert.True(Harness.WaitFor(() => Harness.K2Requests.Count == tokens + 1));
 			Assert.True(Harness.WaitFor(() => Harness.Mails().Length > mails));
 		}
 

@@ -1,6 +1,6 @@
 CREATE TABLE [UP_OnLine_Notify] (
 	[NotifyGUID] NVARCHAR(50) NOT NULL,
-	[NotifyUser] NVARCHAR(50) NULL,
+	[NotifyUser] NVARCHAR(50) NOT NULL,
 	[NotifyDate] DATETIME NULL,
 	[NotifyType] INT NULL,
 	[NotifyEMail] NTEXT NULL,
