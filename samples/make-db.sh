@@ -18,5 +18,5 @@ INSERT INTO [UP_OnLine_Notify] VALUES ('a-3', 'anna', '2026-12-02T10:00:00', 4, 
  '{"date":"2026-12-02T10:00:00","message":"Connection lost"}');
 SQL
 sqlite3 "$out/beta.db" <<'SQL'
-INSERT INTO [UP_OnLine_Notify] VALUES ('b-1', 'luca', '2026-12-01T12:00:00', 3, NULL, '{"eMailBranch":{"to":"branch@example.com","cc":"luca@example.com"}}', NULL, NULL);
+INSERT INTO [UP_OnLine_Notify] VALUES ('b-1', 'luca', '2026-12-01T12:00:00.125', 3, NULL, '{"eMailBranch":{"to":"branch@example.com","cc":"luca@example.com"}}', NULL, NULL);
 SQL

@@ -364,6 +364,7 @@ namespace UPNotifyHandlerAPI
 				if (log != null)
 				{
 					log.WriteEntry(sb.ToString(), EventLogEntryType.SuccessAudit, 8);
+					log.Dispose();
 				}
 			}
 			else
@@ -597,7 +598,7 @@ namespace UPNotifyHandlerAPI
 				dblRun = dblRun * 60 * 1000;
 				// The companion service is UPRequestHandler4 only when this service is named
 				// exactly UPNotifyHandler4; any other name watches UPRequestHandlerWeb.
-				this.m_CheckServicesAction = new K2CheckServiceAction(this.m_K2Settings.K2_Server, this.ServiceName, (this.ServiceName == "UPNotifyHandler4" ? "UPRequestHandler4" : "UPRequestHandlerWeb"), this.m_UPSettings.RequestHandler.checks, this.m_K2Settings.email, dblRun, this.m_ServiceLog, null, this.m_LogVerbose);
+				this.m_CheckServicesAction = new K2CheckServiceAction((this.m_K2Settings != null ? this.m_K2Settings.K2_Server : null), this.ServiceName, (this.ServiceName == "UPNotifyHandler4" ? "UPRequestHandler4" : "UPRequestHandlerWeb"), (this.m_UPSettings != null ? this.m_UPSettings.RequestHandler.checks : null), (this.m_K2Settings != null ? this.m_K2Settings.email : null), dblRun, this.m_ServiceLog, null, this.m_LogVerbose);
 				K2ServiceLog.LogWarning(this.m_ServiceLog, null, this.GetType().Name, "Initialize", UPTranslate.checkTimerMinutes((int)(dblRun / (60 * 1000))));
 			}
 			if (bForce == true || this.m_MaintenanceAction == null)
@@ -656,8 +657,6 @@ namespace UPNotifyHandlerAPI
 						SQLconn = item.NewSQLConnection(this.m_ServiceLog);
 						if (SQLconn != null)
 						{
-							SQLconn.Open();
-
 							// Ordering by date and then GUID picks a single deterministic row even
 							// when several share the same timestamp.
 							string strQuery = "SELECT TOP 1 " + UPNotify.GetSqlFields() + "WHERE N.[NotifyType]>=3 ORDER BY N.[NotifyDate],N.[NotifyGUID]";
@@ -665,6 +664,9 @@ namespace UPNotifyHandlerAPI
 							SqlDataReader sqlrData = null;
 							try
 							{
+								// A database that can't be reached is logged and the next company
+								// is searched.
+								SQLconn.Open();
 								sqlrData = new SqlCommand(strQuery, SQLconn).ExecuteReader();
 								if (sqlrData.Read())
 								{
@@ -718,7 +720,7 @@ namespace UPNotifyHandlerAPI
 		{
 			if (notify != null)
 			{
-				if (this.m_K2Settings.email != null)
+				if (this.m_K2Settings != null && this.m_K2Settings.email != null)
 				{
 					string strSubject, strDefinition;
 					if (notify.type.HasValue)
@@ -850,9 +852,10 @@ namespace UPNotifyHandlerAPI
 								cmdDelete.Parameters.AddWithValue("@NotifyUser", (String.IsNullOrWhiteSpace(notifyResult.user) == false ? notifyResult.user : ""));
 								if (notifyResult.date.HasValue)
 								{
-									// The sortable invariant format keeps the configured culture
-									// set in Initialize from changing how the date is written.
-									cmdDelete.Parameters.AddWithValue("@NotifyDate", notifyResult.date.Value.ToString("s", DateTimeFormatInfo.InvariantInfo));
+									// The sortable invariant format, with the milliseconds that
+									// DATETIME keeps, matches the stored date, and the configured
+									// culture set in Initialize can't change how it is written.
+									cmdDelete.Parameters.AddWithValue("@NotifyDate", notifyResult.date.Value.ToString("yyyy-MM-ddTHH:mm:ss.FFF", DateTimeFormatInfo.InvariantInfo));
 								}
 								cmdDelete.Parameters.AddWithValue("@NotifyGUID", (String.IsNullOrWhiteSpace(notifyResult.guid) == false ? notifyResult.guid : ""));
 								cmdDelete.ExecuteNonQuery();
@@ -872,6 +875,7 @@ namespace UPNotifyHandlerAPI
 					{
 						this.m_ServiceAction.Start(false);
 					}
+					svcThis.Dispose();
 				}
 
 				// StopTimers polls this flag to decide when it is safe to finish.
@@ -924,6 +928,7 @@ namespace UPNotifyHandlerAPI
 										{
 											K2ServiceLog.LogException(ServiceLog, null, "UPNotifyHandler", "RunDBMaintenance", ex);
 										}
+										svcDB.Dispose();
 									}
 								}
 							}
@@ -954,6 +959,7 @@ namespace UPNotifyHandlerAPI
 					{
 						this.m_MaintenanceAction.Start(false);
 					}
+					svcThis.Dispose();
 				}
 
 				this.m_MaintenanceAction.OnTick = false;

@@ -26,7 +26,7 @@ namespace UPNotifyHandlerAPI.Tests
 		public void Dispose()
 		{
 			Harness.Running(TestService.Name, false);
-			this.m_Service.Stop();
+			Assert.True(Task.Run(() => this.m_Service.Stop()).Wait(30000));
 		}
 
 		private TestService Start(string K2ServerFolder, string UPOnLineFolder)
@@ -69,6 +69,17 @@ namespace UPNotifyHandlerAPI.Tests
 			Assert.DoesNotContain("Bcc", mails[2]);
 			Assert.Equal(new string[] { "a-1" }, Harness.Rows("acme.db"));
 			Assert.Empty(Harness.Rows("beta.db"));
+		}
+
+		[Fact]
+		public void AnUnreachableDatabaseIsLoggedAndTheOtherCompaniesGoOn()
+		{
+			System.IO.File.WriteAllText("beta.db", "not a database");
+			this.Start(K2, Samples);
+
+			Assert.True(Harness.WaitFor(() => Harness.Mails().Length >= 2));
+			Assert.Contains(Harness.Messages(), x => x.StartsWith("TestService.GetFirst: Mono.Data.Sqlite.SqliteException"));
+			Assert.Equal(new string[] { "a-1" }, Harness.Rows("acme.db"));
 		}
 
 		[Fact]

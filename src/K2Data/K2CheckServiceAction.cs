@@ -39,7 +39,10 @@ namespace K2Data
 		{
 			try
 			{
-				return new ServiceController(serviceName).Status == ServiceControllerStatus.Running;
+				using (ServiceController svcCheck = new ServiceController(serviceName))
+				{
+					return svcCheck.Status == ServiceControllerStatus.Running;
+				}
 			}
 			catch (Exception)
 			{
