@@ -79,7 +79,7 @@ namespace UPNotifyHandlerAPI.Tests
 
 			Assert.True(Harness.WaitFor(() => Harness.Mails().Length >= 2));
 			Assert.Contains(Harness.Messages(), x => x.StartsWith("TestService.GetFirst: Mono.Data.Sqlite.SqliteException"));
-			Assert.Equal(new string[] { "a-1" }, Harness.Rows("acme.db"));
+			Assert.True(Harness.WaitFor(() => Harness.Rows("acme.db").SequenceEqual(new string[] { "a-1" })));
 		}
 
 		[Fact]
