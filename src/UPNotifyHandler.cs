@@ -145,7 +145,7 @@ namespace UPNotifyHandlerAPI
 			if (this.m_UPSettings != null && this.m_UPSettings.K2_Server != null && K2Token.Refresh(this.m_UPSettings.K2_Server, out this.m_Token, this.m_ServiceLog) && this.m_UPSettings.UP_OnLine != null)
 			{
 				this.m_Companies = UPCompany.Load(this.m_UPSettings.UP_OnLine, false, true, this.m_ServiceLog);
-				if (Enumerable.Any(this.m_Companies))
+				if (this.m_Companies.Any())
 				{
 					foreach (UPCompany item in this.m_Companies)
 					{
@@ -165,7 +165,7 @@ namespace UPNotifyHandlerAPI
 				this.m_ServiceAction.Start(true);
 			}
 
-			if (Enumerable.Any(this.m_Companies))
+			if (this.m_Companies.Any())
 			{
 				if (this.m_CheckServicesAction != null)
 				{
@@ -822,7 +822,7 @@ namespace UPNotifyHandlerAPI
 					K2ServiceLog.LogInformation(this.m_ServiceLog, null, this.GetType().Name, "ServiceTimer_Tick", K2Data.K2Translate.serviceTick());
 				}
 
-				if (Enumerable.Any(this.m_Companies) == false)
+				if (this.m_Companies.Any() == false)
 				{
 					K2ServiceLog.LogWarning(this.m_ServiceLog, null, this.GetType().Name, "ServiceTimer_Tick", UPTranslate.noCompany());
 				}
@@ -900,7 +900,7 @@ namespace UPNotifyHandlerAPI
 						if (UPSettings.UP_OnLine != null)
 						{
 							IEnumerable<UPCompany> lstCompanies = UPCompany.Load(UPSettings.UP_OnLine, false, false, ServiceLog);
-							if (Enumerable.Any(lstCompanies))
+							if (lstCompanies.Any())
 							{
 								foreach (UPCompany item in lstCompanies)
 								{
