@@ -223,7 +223,7 @@ namespace UPNotifyHandlerAPI
 
 			if (this.m_LogVerbose == true)
 			{
-				K2ServiceLog.LogInformation(this.m_ServiceLog, null, this.GetType().Name, "OnStart", K2Data.K2Translate.svcStarting(this.ServiceName, this.CanShutdown, this.CanHandlePowerEvent, this.CanHandleSessionChangeEvent));
+				K2ServiceLog.LogInformation(this.m_ServiceLog, null, this.GetType().Name, "OnStart", K2Translate.svcStarting(this.ServiceName, this.CanShutdown, this.CanHandlePowerEvent, this.CanHandleSessionChangeEvent));
 			}
 
 			// Start the timers.
@@ -245,7 +245,7 @@ namespace UPNotifyHandlerAPI
 
 			if (this.m_LogVerbose == true)
 			{
-				K2ServiceLog.LogInformation(this.m_ServiceLog, null, this.GetType().Name, "OnStop", K2Data.K2Translate.svcStopping(this.ServiceName));
+				K2ServiceLog.LogInformation(this.m_ServiceLog, null, this.GetType().Name, "OnStop", K2Translate.svcStopping(this.ServiceName));
 			}
 
 			// Stop the timer if it is running.
@@ -268,7 +268,7 @@ namespace UPNotifyHandlerAPI
 
 			if (this.m_LogVerbose == true)
 			{
-				K2ServiceLog.LogInformation(this.m_ServiceLog, null, this.GetType().Name, "OnPause", K2Data.K2Translate.svcPausing(this.ServiceName));
+				K2ServiceLog.LogInformation(this.m_ServiceLog, null, this.GetType().Name, "OnPause", K2Translate.svcPausing(this.ServiceName));
 			}
 
 			// Stop the timer if it is running.
@@ -292,7 +292,7 @@ namespace UPNotifyHandlerAPI
 
 			if (this.m_LogVerbose == true)
 			{
-				K2ServiceLog.LogInformation(this.m_ServiceLog, null, this.GetType().Name, "OnContinue", K2Data.K2Translate.svcResuming(this.ServiceName));
+				K2ServiceLog.LogInformation(this.m_ServiceLog, null, this.GetType().Name, "OnContinue", K2Translate.svcResuming(this.ServiceName));
 			}
 
 			// Start the timers.
@@ -578,7 +578,7 @@ namespace UPNotifyHandlerAPI
 				}
 
 				this.m_ServiceAction = new K2ServiceAction(new ElapsedEventHandler(this.ServiceTimer_Tick), dblRun, dblBoot);
-				K2ServiceLog.LogWarning(this.m_ServiceLog, null, this.GetType().Name, "Initialize", K2Data.K2Translate.timerSeconds((int)(dblRun / 1000), dblBoot != null ? (int)(dblBoot.Value / 1000) : (int)(dblRun / 1000)));
+				K2ServiceLog.LogWarning(this.m_ServiceLog, null, this.GetType().Name, "Initialize", K2Translate.timerSeconds((int)(dblRun / 1000), dblBoot != null ? (int)(dblBoot.Value / 1000) : (int)(dblRun / 1000)));
 			}
 			if (bForce == true || this.m_CheckServicesAction == null)
 			{
@@ -819,7 +819,7 @@ namespace UPNotifyHandlerAPI
 				this.m_ServiceAction.Stop(true);
 				if (this.m_LogVerbose == true)
 				{
-					K2ServiceLog.LogInformation(this.m_ServiceLog, null, this.GetType().Name, "ServiceTimer_Tick", K2Data.K2Translate.serviceTick());
+					K2ServiceLog.LogInformation(this.m_ServiceLog, null, this.GetType().Name, "ServiceTimer_Tick", K2Translate.serviceTick());
 				}
 
 				if (this.m_Companies.Any() == false)
@@ -944,7 +944,7 @@ namespace UPNotifyHandlerAPI
 				this.m_MaintenanceAction.Stop(true);
 				if (this.m_LogVerbose == true)
 				{
-					K2ServiceLog.LogInformation(this.m_ServiceLog, null, this.GetType().Name, "MaintenanceTimer_Tick", K2Data.K2Translate.serviceTick());
+					K2ServiceLog.LogInformation(this.m_ServiceLog, null, this.GetType().Name, "MaintenanceTimer_Tick", K2Translate.serviceTick());
 				}
 
 				// The maintenance calls run on a separate task, so OnTick is cleared almost at
