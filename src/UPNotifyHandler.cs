@@ -58,11 +58,11 @@ namespace UPNotifyHandlerAPI
 		protected static extern Boolean QueryServiceStatus(IntPtr handle, out ServiceStatus serviceStatus);
 
 		// Initiate Status ENUM
+		/// <summary>
+		/// These values are the Win32 service state codes and must not be renumbered.
+		/// </summary>
 		public enum ServiceState
 		{
-			/// <summary>
-			/// These values are the Win32 service state codes and must not be renumbered.
-			/// </summary>
 			SERVICE_STOPPED = 0x00000001,
 			SERVICE_START_PENDING = 0x00000002,
 			SERVICE_STOP_PENDING = 0x00000003,
@@ -73,12 +73,12 @@ namespace UPNotifyHandlerAPI
 		}
 
 		// Initiate Status STRUCT
+		/// <summary>
+		/// Field order and sizes must match the Win32 SERVICE_STATUS layout, because the struct
+		/// is passed by reference to advapi32.
+		/// </summary>
 		public struct ServiceStatus
 		{
-			/// <summary>
-			/// Field order and sizes must match the Win32 SERVICE_STATUS layout, because the struct
-			/// is passed by reference to advapi32.
-			/// </summary>
 			public Int32 dwServiceType;
 			public ServiceState dwCurrentState;
 			public Int32 dwControlsAccepted;
